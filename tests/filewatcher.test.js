@@ -1,0 +1,46 @@
+const { test } = require('node:test');
+const assert = require('node:assert');
+const { spawn } = require('node:child_process');
+const fs = require('node:fs');
+const os = require('node:os');
+const path = require('node:path');
+
+const exe = path.join(__dirname, '../001_FileWatcher/bin/Debug/net48/FileWatcher.exe');
+
+async function waitFor(done, what) {
+  for (let i = 0; i < 120 && !done(); i++) await new Promise((r) => setTimeout(r, 250));
+  assert.ok(done(), 'timed out waiting for ' + what);
+}
+
+test('F1: a finished job of this user goes to the print server, one of another user does not', async (t) => {
+  const dir = fs.mkdtempSync(path.join(os.tmpdir(), 'filewatcher-'));
+  // Mono checks the Windows path as one file name in the working directory, then runs it with / for \.
+  const server = path.join(dir, 'C:/ProgramData/Zaldenor/PrintServer/EVCServer.exe');
+  fs.mkdirSync(path.dirname(server), { recursive: true });
+  fs.copyFileSync(path.join(__dirname, '../stubs/EVCServer'), server);
+  fs.symlinkSync(server, path.join(dir, 'C:\\ProgramData\\Zaldenor\\PrintServer\\EVCServer.exe'));
+
+  const watcher = spawn('xvfb-run', ['-a', 'mono', exe], {
+    cwd: dir, detached: true, stdio: ['ignore', 'pipe', 'inherit'],
+    env: { ...process.env, MONO_EVENTLOG_TYPE: 'local:' + path.join(dir, 'eventlog') },
+  });
+  t.after(() => process.kill(-watcher.pid, 'SIGKILL'));
+  let out = '';
+  watcher.stdout.on('data', (d) => { out += d; });
+
+  const user = os.userInfo().username;
+  const queue = path.join(dir, 'C:\\ProgramData\\Zaldenor\\print\\queue');
+  await waitFor(() => fs.existsSync(queue), 'the queue folder');
+  const sent = `PrintServer output>> job-${user}.xps 11 bytes`;
+  await waitFor(() => {
+    fs.writeFileSync(path.join(queue, 'other-someoneelse.xps'), 'not for me');
+    fs.writeFileSync(path.join(queue, `job-${user}.xps`), 'page one...');
+    return out.includes(sent);
+  }, sent);
+  assert.doesNotMatch(out, /someoneelse/);
+
+  const logDir = path.join(dir, 'eventlog/Application');
+  const log = fs.readdirSync(logDir).filter((f) => f.endsWith('.log'))
+    .map((f) => fs.readFileSync(path.join(logDir, f), 'utf8')).join('\n');
+  assert.match(log, new RegExp('Monitoring jobs for user ' + user));
+});
