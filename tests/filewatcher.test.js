@@ -4,13 +4,9 @@ const { spawn } = require('node:child_process');
 const fs = require('node:fs');
 const os = require('node:os');
 const path = require('node:path');
+const waitFor = require('./wait');
 
 const exe = path.join(__dirname, '../001_FileWatcher/bin/Debug/net48/FileWatcher.exe');
-
-async function waitFor(done, what) {
-  for (let i = 0; i < 120 && !done(); i++) await new Promise((r) => setTimeout(r, 250));
-  assert.ok(done(), 'timed out waiting for ' + what);
-}
 
 test('F1: a finished job of this user goes to the print server, one of another user does not', async (t) => {
   const dir = fs.mkdtempSync(path.join(os.tmpdir(), 'filewatcher-'));

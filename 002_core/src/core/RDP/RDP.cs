@@ -102,7 +102,7 @@ namespace core.RDP
 
         private static bool addFeed(FeedCredential credential, ref string addFeedResult)
         {
-            string pathToVeldatoAppRootDir = WebFeed.getWorkspaceByUrl(credential.email.Split('@')[1]);
+            var pathToVeldatoAppRootDir = WebFeed.getWorkspaceByUrl(credential.email.Split('@')[1]);
             if (pathToVeldatoAppRootDir != null)
             {
                 Logger.Log(" - A Workspace has already been added for " + credential.email.Split('@')[1]);
