@@ -254,6 +254,7 @@ namespace core.RDP {
                         }
                         responseContent = memoryStream.ToArray();
                     }
+                    response.Close();
                     File.WriteAllBytes(path, responseContent);
                 }
             } else {
