@@ -1,9 +1,9 @@
 // Stand-in for an RD Web Access server's feed (https://<host>/rdweb/feed/webfeed.aspx), which can't be had here.
 //   node stubs/rdweb.js <apps folder> <port> <publisher name>
 // Serves https on 127.0.0.1:<port> with stubs/localhost.crt. Each <app>.rdp in the apps folder, with <app>.ico beside it,
-// is one published app. A request without the cookie .ASPXAUTH gets a new session token as its body (Mono can't answer
-// a Negotiate challenge, so none is sent and any credentials pass); with a token it issued, the feed XML, made at that
-// moment from the apps folder, and each listed .ico and .rdp file. No token or an unknown one: 401.
+// is one published app. A feed request without the cookie .ASPXAUTH gets a new session token in that cookie (Mono can't
+// answer a Negotiate challenge, so none is sent and any credentials pass); with a token it issued, the feed XML, made at
+// that moment from the apps folder, and each listed .ico and .rdp file. No token or an unknown one: 401.
 const fs = require('fs');
 const https = require('https');
 const path = require('path');
@@ -38,7 +38,8 @@ https.createServer({
   if (isFeed && token === undefined) {
     const newToken = crypto.randomBytes(16).toString('hex');
     tokens.add(newToken);
-    return res.end(newToken);
+    res.setHeader('Set-Cookie', `.ASPXAUTH=${newToken}; path=/; HttpOnly`);
+    return res.end('<html><body>RD Web Access</body></html>');
   }
   if (!tokens.has(token)) {
     res.statusCode = 401;

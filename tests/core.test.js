@@ -1,6 +1,7 @@
 const { test, after } = require('node:test');
 const assert = require('node:assert');
 const fs = require('node:fs');
+const os = require('node:os');
 const path = require('node:path');
 const { startCore } = require('./core');
 const waitFor = require('./wait');
@@ -39,10 +40,11 @@ test('C3 start-add-printer opens the Add Printer wizard', async () => {
   await waitFor(() => stderr().includes('printui.dll,PrintUIEntry /il'), 'rundll32');
 });
 
-test('C4 get-current-ip-info and C5 get-dhcp-enabled describe the first interface', async () => {
+test('C4 get-current-ip-info and C5 get-dhcp-enabled describe the adapter of the default route, not lo', async () => {
+  const [, name, gateway] = fs.readFileSync('/proc/net/route', 'utf8').match(/^(\S+)\t00000000\t(\S{8})/m);
+  const { address, netmask } = os.networkInterfaces()[name].find((a) => a.family === 'IPv4');
   const info = JSON.parse(await send('get-current-ip-info'));
-  assert.strictEqual(info.ip, '127.0.0.1');
-  assert.strictEqual(info.subnet, '255.0.0.0');
+  assert.deepStrictEqual([info.ip, info.subnet, info.gateway], [address, netmask, Buffer.from(gateway, 'hex').reverse().join('.')]);
   assert.strictEqual(JSON.parse(await send('get-dhcp-enabled')), false);
 });
 

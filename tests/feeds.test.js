@@ -18,34 +18,35 @@ function publish(app) {
   fs.writeFileSync(path.join(apps, app + '.rdp'), `full address:s:${app.toLowerCase()}.apps.test\nremoteapplicationprogram:s:||${app}\n`);
   fs.writeFileSync(path.join(apps, app + '.ico'), Buffer.from([0, 0, 1, 0]));
 }
-const startMenu = path.join(home, '.config/Microsoft/Windows/Start Menu/Programs/VeldatoApps (RADC)');
-const shortcut = (app) => path.join(startMenu, app + ' (VeldatoApps).lnk');
-const rdp = (app) => {
-  const workspaces = path.join(home, '.config/Microsoft/Workspaces');
-  return path.join(workspaces, fs.readdirSync(workspaces)[0], 'Resource', app + ' (VeldatoApps).rdp');
-};
+const programs = path.join(home, '.config/Microsoft/Windows/Start Menu/Programs');
+const shortcut = (app, publisher = 'VeldatoApps') => path.join(programs, `${publisher} (RADC)`, `${app} (${publisher}).lnk`);
+const workspaces = path.join(home, '.config/Microsoft/Workspaces');
+const installed = (app, publisher = 'VeldatoApps') => [fs.existsSync(shortcut(app, publisher)),
+  fs.readdirSync(workspaces).some((w) => fs.existsSync(path.join(workspaces, w, 'Resource', `${app} (${publisher}).rdp`)))];
 
-let rdweb;
+const servers = [];
+async function startRdweb(publisher) {
+  const rdweb = spawn('node', [path.join(__dirname, '../stubs/rdweb.js'), apps, '0', publisher], { stdio: ['ignore', 'ignore', 'pipe'] });
+  servers.push(rdweb);
+  let said = '';
+  rdweb.stderr.on('data', (d) => { said += d; });
+  await waitFor(() => /localhost:(\d+)/.test(said), 'the feed server');
+  return said.match(/localhost:(\d+)/)[1];
+}
+const credential = (domain) => JSON.stringify({ email: 'alice@' + domain, password: 'secret' });
+
 let port;
 before(async () => {
   fs.mkdirSync(apps);
   publish('Calc');
   publish('Notes');
-  rdweb = spawn('node', [path.join(__dirname, '../stubs/rdweb.js'), apps, '0', 'VeldatoApps'], { stdio: ['ignore', 'ignore', 'pipe'] });
-  let said = '';
-  rdweb.stderr.on('data', (d) => { said += d; });
-  await waitFor(() => /localhost:(\d+)/.test(said), 'the feed server');
-  port = said.match(/localhost:(\d+)/)[1];
+  port = await startRdweb('VeldatoApps');
 });
-after(() => { connection.close(); rdweb.kill(); });
+after(() => { connection.close(); servers.forEach((s) => s.kill()); });
 
 test('C8 add-feed subscribes once to the feed of the email\'s domain', async () => {
-  const credential = (domain) => JSON.stringify({ email: 'alice@' + domain, password: 'secret' });
   assert.strictEqual(await send('add-feed', credential('localhost:' + port)), 'Success');
-  for (const app of ['Calc', 'Notes']) {
-    assert.ok(fs.existsSync(rdp(app)), app + '.rdp');
-    assert.ok(fs.existsSync(shortcut(app)), app + ' shortcut');
-  }
+  for (const app of ['Calc', 'Notes']) assert.deepStrictEqual(installed(app), [true, true], app);
   assert.strictEqual(await send('add-feed', credential('localhost:' + port)), 'Success');
   assert.match(log(), /A Workspace has already been added for localhost:\d+/);
 
@@ -78,12 +79,14 @@ test('C11 start-veldato-app starts only a shortcut of a VeldatoApps folder of th
   assert.doesNotMatch(stderr(), /Notes/);
 });
 
-test('C9 refresh-feeds drops apps no longer published and fetches new ones', async () => {
+test('C9 refresh-feeds drops apps no longer published and fetches new ones, in every subscribed feed', async () => {
+  assert.strictEqual(await send('add-feed', credential('localhost:' + await startRdweb('MoreApps'))), 'Success');
   fs.rmSync(path.join(apps, 'Notes.rdp'));
   publish('Paint');
   assert.strictEqual(await send('refresh-feeds'), null);
   assert.ok(feedsRefreshed);
-  assert.ok(!fs.existsSync(rdp('Notes')) && !fs.existsSync(shortcut('Notes')), 'Notes removed');
-  assert.ok(fs.existsSync(rdp('Paint')) && fs.existsSync(shortcut('Paint')), 'Paint added');
-  assert.ok(fs.existsSync(rdp('Calc')) && fs.existsSync(shortcut('Calc')), 'Calc kept');
+  for (const publisher of ['VeldatoApps', 'MoreApps']) {
+    assert.deepStrictEqual(['Notes', 'Paint', 'Calc'].map((app) => installed(app, publisher)),
+      [[false, false], [true, true], [true, true]], publisher);
+  }
 });

@@ -1,6 +1,6 @@
 const { test } = require('node:test');
 const assert = require('node:assert');
-const { spawn } = require('node:child_process');
+const { spawn, execFileSync } = require('node:child_process');
 const fs = require('node:fs');
 const os = require('node:os');
 const path = require('node:path');
@@ -8,7 +8,7 @@ const waitFor = require('./wait');
 
 const exe = path.join(__dirname, '../001_FileWatcher/bin/Debug/net48/FileWatcher.exe');
 
-test('F1: a finished job of this user goes to the print server, one of another user does not', async (t) => {
+test('F1: a finished job of this user goes to the print server once, one of another user does not', async (t) => {
   const dir = fs.mkdtempSync(path.join(os.tmpdir(), 'filewatcher-'));
   // Mono checks the Windows path as one file name in the working directory, then runs it with / for \.
   const server = path.join(dir, 'C:/ProgramData/Zaldenor/PrintServer/EVCServer.exe');
@@ -34,6 +34,15 @@ test('F1: a finished job of this user goes to the print server, one of another u
     return out.includes(sent);
   }, sent);
   assert.doesNotMatch(out, /someoneelse/);
+
+  // A change event that is no new write (here the times set again) sends the job no second time.
+  const once = path.join(queue, `once-${user}.xps`);
+  fs.writeFileSync(once, 'page two');
+  await waitFor(() => out.includes(`once-${user}.xps`), 'the job once');
+  execFileSync('touch', ['-r', once, once]);
+  fs.writeFileSync(path.join(queue, `last-${user}.xps`), 'page three');
+  await waitFor(() => out.includes(`last-${user}.xps`), 'the last job');
+  assert.strictEqual(out.split(`once-${user}.xps`).length, 2);
 
   const logDir = path.join(dir, 'eventlog/Application');
   const log = fs.readdirSync(logDir).filter((f) => f.endsWith('.log'))

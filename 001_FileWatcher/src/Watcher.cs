@@ -1,6 +1,7 @@
 namespace FileWatcher
 {
     using System;
+    using System.Collections.Generic;
     using System.Security.Permissions;
     using System.Diagnostics;
     using System.IO;
@@ -12,6 +13,7 @@ namespace FileWatcher
         private static readonly FileSystemWatcher watcher = new FileSystemWatcher();
         private static readonly int EventId = 50001;
         private static EventLog log;
+        private static readonly Dictionary<string, DateTime> sentJobs = new Dictionary<string, DateTime>();
 
         [PermissionSet(SecurityAction.Demand, Name = "FullTrust")]
         public FileWatcher()
@@ -57,8 +59,10 @@ namespace FileWatcher
                 case WatcherChangeTypes.Changed:
                     log.WriteEntry("File was modified.", EventLogEntryType.Information, EventId);
 
-                    if (!IsLocked(e.FullPath))
+                    DateTime lastWrite = File.GetLastWriteTimeUtc(e.FullPath);
+                    if (!IsLocked(e.FullPath) && !(sentJobs.TryGetValue(e.FullPath, out DateTime sent) && sent == lastWrite))
                     {
+                        sentJobs[e.FullPath] = lastWrite;
                         //All PDL writing has ended, file is no longer locked. Now print.
                         log.WriteEntry("File is no longer locked. Send to Virtual Channel", EventLogEntryType.Information,
                             EventId);

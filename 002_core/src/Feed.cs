@@ -84,6 +84,7 @@ namespace core.RDP {
                 credentialCache.Add(new Uri(connectionUrl), "Negotiate", networkCredential);
                 request.Credentials = credentialCache;
                 request.AllowAutoRedirect = true;
+                request.CookieContainer = new CookieContainer();
                 try {
                     HttpWebResponse connectionResponse = (HttpWebResponse) request.GetResponse();
                     if(connectionResponse.StatusCode == HttpStatusCode.OK) {
@@ -97,7 +98,7 @@ namespace core.RDP {
                         htmlResponse = streamReader.ReadToEnd();
                         streamReader.Close();
                     }
-                    return htmlResponse;
+                    return connectionResponse.Cookies[FormsAuthentication.FormsCookieName]?.Value;
                 } catch(WebException ex) {
                     Logger.Log(string.Format("  - getFormsAuthenticationCookie exception: \n{0}", ex));
                     continue;
@@ -437,6 +438,7 @@ namespace core.RDP {
                 RegistryKey regkey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Workspaces\\Feeds", true);
                 string[] subKeys = regkey.GetSubKeyNames();
                 regkey.Close();
+                bool refreshed = true;
                 foreach(string subkey in subKeys) {
                     regkey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Workspaces\\Feeds\\" + subkey, true);
                     string loginCookie = regkey.GetValue("LoginCookie").ToString();
@@ -450,13 +452,13 @@ namespace core.RDP {
                     if(!string.IsNullOrEmpty(loginCookie)) {
                         string xml = getConnectionXml(sourceUrl, loginCookie);
                         if(!string.IsNullOrEmpty(xml)) {
-                            return createFeedResources(xml, baseUrl, workspaceFolder, workspaceName, startMenuRoot, loginCookie);
+                            refreshed &= createFeedResources(xml, baseUrl, workspaceFolder, workspaceName, startMenuRoot, loginCookie);
+                            continue;
                         }
-                        return false;
                     }
-                    return false;
+                    refreshed = false;
                 }
-                return true;
+                return refreshed;
             } catch(Exception ex) {
                 Logger.Log(string.Format(" - Exception in refreshFeeds: {0}", ex));
                 return false;

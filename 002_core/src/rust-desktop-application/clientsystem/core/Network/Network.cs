@@ -61,12 +61,18 @@ namespace core.Network
                 return JsonSerializer.Serialize(isDHCPEnabled());
             });
         }
+        /**the adapter in use: up, not loopback, with a gateway */
+        private static bool isActiveAdapter(NetworkInterface adapter)
+        {
+            return adapter.OperationalStatus == OperationalStatus.Up && adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback
+                && adapter.GetIPProperties().GatewayAddresses.Count > 0;
+        }
         /**check if dhcp is enabled 
          * see https://stackoverflow.com/questions/2014920/how-to-check-whether-dhcp-is-enabled-or-not-in-c-sharp/51670102#51670102
          */
         private static bool isDHCPEnabled()
         {
-            NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
+            NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces().Where(isActiveAdapter).ToArray();
             if (interfaces.Length > 0)
             {
                 if (interfaces[0].GetIPProperties().GetIPv4Properties().IsDhcpEnabled)
@@ -189,7 +195,7 @@ namespace core.Network
         private static IPInfo getCurrentIPInfo()
         {
             IPInfo retVal = new IPInfo();
-            NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
+            NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces().Where(isActiveAdapter).ToArray();
             if (interfaces.Length > 0)
             {
                 NetworkInterface adapter = interfaces[0];
