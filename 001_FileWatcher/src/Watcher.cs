@@ -23,16 +23,16 @@ namespace FileWatcher
 
             InitializeComponent();
 
-            string executableLocation = @"C:\ProgramData\Zaldenor\print\queue";
+            string queueLocation = @"C:\ProgramData\Zaldenor\print\queue";
 
             // Create a directory if it doesn't exist.
-            Directory.CreateDirectory(executableLocation);
+            Directory.CreateDirectory(queueLocation);
 
             string user = Environment.UserName;
 
             int sessionId = Process.GetCurrentProcess().SessionId;
 
-            watcher.Path = executableLocation;
+            watcher.Path = queueLocation;
             watcher.NotifyFilter = NotifyFilters.LastWrite;
             watcher.Filter = "*-" + user + ".xps";
             log.WriteEntry("Monitoring jobs for user " + user, EventLogEntryType.Information, EventId);

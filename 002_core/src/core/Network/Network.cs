@@ -111,12 +111,12 @@ namespace core.Network
         private static bool checkIPAddress(string ipAddress, out string formattedIPAddress)
         {
             formattedIPAddress = "0.0.0.0";
-            bool badAddress = System.Net.IPAddress.TryParse(ipAddress, out System.Net.IPAddress address);
-            if (badAddress)
+            bool validAddress = System.Net.IPAddress.TryParse(ipAddress, out System.Net.IPAddress address);
+            if (validAddress)
             {
                 formattedIPAddress = address.ToString();
             }
-            return badAddress;
+            return validAddress;
         }
         /**set the static ip addresses */
         private static void setIPAndMask(string ipAddress, string subnetMask)

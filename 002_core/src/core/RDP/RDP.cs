@@ -102,8 +102,8 @@ namespace core.RDP
 
         private static bool addFeed(FeedCredential credential, ref string addFeedResult)
         {
-            var pathToVeldatoAppRootDir = WebFeed.getWorkspaceByUrl(credential.email.Split('@')[1]);
-            if (pathToVeldatoAppRootDir != null)
+            var existingWorkspace = WebFeed.getWorkspaceByUrl(credential.email.Split('@')[1]);
+            if (existingWorkspace != null)
             {
                 Logger.Log(" - A Workspace has already been added for " + credential.email.Split('@')[1]);
                 return true;
