@@ -93,9 +93,8 @@ namespace core.RDP {
                         Logger.Log(string.Format("  - getFormsAuthenticationCookie got failed response {0}", connectionResponse.StatusCode));
                     }
 
-                    string htmlResponse;
                     using(var streamReader = new StreamReader(connectionResponse.GetResponseStream())) {
-                        htmlResponse = streamReader.ReadToEnd();
+                        streamReader.ReadToEnd();
                         streamReader.Close();
                     }
                     return connectionResponse.Cookies[FormsAuthentication.FormsCookieName]?.Value;
