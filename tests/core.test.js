@@ -20,7 +20,7 @@ function writeWmi() {
   fs.writeFileSync(wmiFile, JSON.stringify({ Win32_Printer: [office, floor2], Win32_NetworkAdapterConfiguration: [adapter] }));
 }
 
-test('C1 get-printers: status message and good status follow PrinterState', async () => {
+test('get-printers: status message and good status follow PrinterState', async () => {
   writeWmi();
   assert.deepStrictEqual(JSON.parse(await send('get-printers')), [
     { name: 'Office', isNetwork: false, isDefault: true, status: '0', statusMessage: 'Idle', goodStatus: true },
@@ -28,19 +28,19 @@ test('C1 get-printers: status message and good status follow PrinterState', asyn
   ]);
 });
 
-test('C2 set-default-printer moves Default to the named printer', async () => {
+test('set-default-printer moves Default to the named printer', async () => {
   writeWmi();
   await send('set-default-printer', floor2.Name);
   assert.deepStrictEqual(wmi().Win32_Printer.map((p) => p.Default), [false, true]);
   assert.deepStrictEqual(JSON.parse(await send('get-printers')).map((p) => p.isDefault), [false, true]);
 });
 
-test('C3 start-add-printer opens the Add Printer wizard', async () => {
+test('start-add-printer opens the Add Printer wizard', async () => {
   await send('start-add-printer');
   await waitFor(() => stderr().includes('printui.dll,PrintUIEntry /il'), 'rundll32');
 });
 
-test('C4 get-current-ip-info and C5 get-dhcp-enabled describe the adapter of the default route, not lo', async () => {
+test('get-current-ip-info and get-dhcp-enabled describe the adapter of the default route, not lo', async () => {
   const [, name, gateway] = fs.readFileSync('/proc/net/route', 'utf8').match(/^(\S+)\t00000000\t(\S{8})/m);
   const { address, netmask } = os.networkInterfaces()[name].find((a) => a.family === 'IPv4');
   const info = JSON.parse(await send('get-current-ip-info'));
@@ -48,7 +48,7 @@ test('C4 get-current-ip-info and C5 get-dhcp-enabled describe the adapter of the
   assert.strictEqual(JSON.parse(await send('get-dhcp-enabled')), false);
 });
 
-test('C6 enable-dhcp turns DHCP on and clears the DNS list', async () => {
+test('enable-dhcp turns DHCP on and clears the DNS list', async () => {
   writeWmi();
   await send('enable-dhcp');
   const [a] = wmi().Win32_NetworkAdapterConfiguration;
@@ -56,7 +56,7 @@ test('C6 enable-dhcp turns DHCP on and clears the DNS list', async () => {
   assert.strictEqual(a.DNSServerSearchOrder, null);
 });
 
-test('C7 set-static-ip sets all five addresses, or nothing when one is invalid', async () => {
+test('set-static-ip sets all five addresses, or nothing when one is invalid', async () => {
   writeWmi();
   const info = { ip: '192.0.2.10', subnet: '255.255.255.0', gateway: '192.0.2.1', primaryDNS: '192.0.2.53', secondaryDNS: '192.0.2.54' };
   await send('set-static-ip', JSON.stringify({ ...info, secondaryDNS: '192.0.2.300' }));

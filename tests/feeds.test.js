@@ -44,7 +44,7 @@ before(async () => {
 });
 after(() => { connection.close(); servers.forEach((s) => s.kill()); });
 
-test('C8 add-feed subscribes once to the feed of the email\'s domain', async () => {
+test('add-feed subscribes once to the feed of the email\'s domain', async () => {
   assert.strictEqual(await send('add-feed', credential('localhost:' + port)), 'Success');
   for (const app of ['Calc', 'Notes']) assert.deepStrictEqual(installed(app), [true, true], app);
   assert.strictEqual(await send('add-feed', credential('localhost:' + port)), 'Success');
@@ -57,7 +57,7 @@ test('C8 add-feed subscribes once to the feed of the email\'s domain', async () 
   assert.strictEqual(await send('add-feed', credential('localhost:' + freePort)), 'Failed to authenticate with the given credentials');
 });
 
-test('C10 get-veldato-domains lists the subscribed apps by name with PNG icons', async () => {
+test('get-veldato-domains lists the subscribed apps by name with PNG icons', async () => {
   const [domain, ...others] = JSON.parse(await send('get-veldato-domains'));
   assert.deepStrictEqual(others, []);
   assert.match(domain.name, /VeldatoApps \(RADC\)$/);
@@ -65,7 +65,7 @@ test('C10 get-veldato-domains lists the subscribed apps by name with PNG icons',
   for (const app of domain.apps) assert.strictEqual(fs.readFileSync(app.iconPath).subarray(1, 4).toString(), 'PNG');
 });
 
-test('C11 start-veldato-app starts only a shortcut of a VeldatoApps folder of the Start Menu', async () => {
+test('start-veldato-app starts only a shortcut of a VeldatoApps folder of the Start Menu', async () => {
   const outside = path.join(home, 'VeldatoApps (RADC)');
   fs.mkdirSync(outside);
   fs.copyFileSync(shortcut('Notes'), path.join(outside, 'Notes (VeldatoApps).lnk'));
@@ -79,7 +79,7 @@ test('C11 start-veldato-app starts only a shortcut of a VeldatoApps folder of th
   assert.doesNotMatch(stderr(), /Notes/);
 });
 
-test('C9 refresh-feeds drops apps no longer published and fetches new ones, in every subscribed feed', async () => {
+test('refresh-feeds drops apps no longer published and fetches new ones, in every subscribed feed', async () => {
   assert.strictEqual(await send('add-feed', credential('localhost:' + await startRdweb('MoreApps'))), 'Success');
   fs.rmSync(path.join(apps, 'Notes.rdp'));
   publish('Paint');

@@ -8,7 +8,7 @@ const waitFor = require('./wait');
 
 const exe = path.join(__dirname, '../001_FileWatcher/bin/Debug/net48/FileWatcher.exe');
 
-test('F1: a finished job of this user goes to the print server once, one of another user does not', async (t) => {
+test('a finished job of this user goes to the print server once, one of another user does not', async (t) => {
   const dir = fs.mkdtempSync(path.join(os.tmpdir(), 'filewatcher-'));
   // Mono checks the Windows path as one file name in the working directory, then runs it with / for \.
   const server = path.join(dir, 'C:/ProgramData/Zaldenor/PrintServer/EVCServer.exe');
